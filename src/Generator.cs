@@ -165,7 +165,7 @@ namespace ErosionBrushPlugin
 				return;
 			}
 
-			Color[] cols = heightmap.GetPixels();			
+			Color[] cols = texture.GetPixels();			
 			for(int x=0; x<texture.width; x++)
 			{
 				for(int z=0; z<texture.height; z++)
@@ -174,7 +174,7 @@ namespace ErosionBrushPlugin
 					// channel.
 					if(heights.rect.CheckInRange(x,z))
 					{
-						Color col = cols[z*texture.height+x] ;
+						Color col = cols[z*texture.width+x] ;
 						heights[x,z] = heights[x,z]+col.r;	
 					}
 				}

@@ -364,6 +364,11 @@ namespace ErosionBrushPlugin
 
         public Color[] ToColors(Color[] colors = null)
         {
+            if (colors == null || colors.Length != layerLength) colors = new Color[layerLength];
+            for (int i = 0; i < colors.Length; i++)
+            {
+                colors[i] = new Color(array[i], array[i], array[i], 1);
+            }
             return colors;
         }
 

@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using ErosionBrushPlugin;
 using UnityEngine;
 
@@ -37,7 +38,7 @@ public static class Program
 				else if (args[a] == "downscale") downscale = int.Parse(args[++a], CultureInfo.InvariantCulture);
 				else throw new FormatException();
 			}
-			if (dabs.Count == 0 || size <= 0 || downscale < 1) throw new FormatException();
+			if (dabs.Exists(d => d[0] < 0 || d[0] > 1 || d[1] < 0 || d[1] > 1) || size <= 0 || downscale < 1) throw new FormatException();
 		}
 		catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException || e is OverflowException)
 		{
@@ -67,10 +68,10 @@ public static class Program
 		float[,] heights = data.GetHeights(0, 0, 513, 513);
 		float[,,] splats = data.GetAlphamaps(0, 0, 512, 512);
 		int changed = 0;
-		float lowest = 0, highest = 0;
-		foreach (int z in Range(513))
+		float lowest = float.MaxValue, highest = float.MinValue;
+		for (int z = 0; z < 513; z++)
 		{
-			foreach (int x in Range(513))
+			for (int x = 0; x < 513; x++)
 			{
 				float change = (heights[z, x] - startHeights[z, x]) * data.size.y;
 				if (change == 0) continue;
@@ -79,15 +80,16 @@ public static class Program
 				highest = Math.Max(highest, change);
 			}
 		}
+		if (changed == 0) lowest = highest = 0;
 		Console.WriteLine("height cells changed: " + changed);
 		Console.WriteLine("lowest change: " + lowest.ToString("0.0000", CultureInfo.InvariantCulture) + ", highest change: " + highest.ToString("0.0000", CultureInfo.InvariantCulture));
 
 		double[] sums = new double[3];
 		int cells = 0;
 		bool inRange = true;
-		foreach (int z in Range(512))
+		for (int z = 0; z < 512; z++)
 		{
-			foreach (int x in Range(512))
+			for (int x = 0; x < 512; x++)
 			{
 				bool inStroke = dabs.Exists(d => Math.Abs(x / 512f - d[0]) < size / 2 && Math.Abs(z / 512f - d[1]) < size / 2);
 				if (inStroke) cells++;
@@ -122,30 +124,23 @@ public static class Program
 		return float.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
 	}
 
-	private static IEnumerable<int> Range (int count)
-	{
-		for (int i = 0; i < count; i++) yield return i;
-	}
-
 	// Heights 513, splats 512 with 3 layers (layer 0 full), size 1000 x 200 x 1000, hills of the project's own noise.
 	private static Terrain MakeTerrain ()
 	{
-		TerrainData data = new TerrainData { heightmapResolution = 513, size = new Vector3(1000, 200, 1000) };
-		data.alphamapResolution = 512;
-		data.alphamapLayers = 3;
+		TerrainData data = new TerrainData { heightmapResolution = 513, alphamapResolution = 512, alphamapLayers = 3, size = new Vector3(1000, 200, 1000) };
 		float[,] heights = new float[513, 513];
-		foreach (int z in Range(513))
+		for (int z = 0; z < 513; z++)
 		{
-			foreach (int x in Range(513))
+			for (int x = 0; x < 513; x++)
 			{
 				heights[z, x] = 0.1f + 0.15f * Noise.Fractal(x, z, 150, 0.5f);
 			}
 		}
 		data.SetHeights(0, 0, heights);
 		float[,,] splats = new float[512, 512, 3];
-		foreach (int z in Range(512))
+		for (int z = 0; z < 512; z++)
 		{
-			foreach (int x in Range(512)) splats[z, x, 0] = 1;
+			for (int x = 0; x < 512; x++) splats[z, x, 0] = 1;
 		}
 		data.SetAlphamaps(0, 0, splats);
 		return new Terrain { terrainData = data };
@@ -153,6 +148,6 @@ public static class Program
 
 	private static bool Same (Array a, Array b)
 	{
-		return System.Linq.Enumerable.SequenceEqual(System.Linq.Enumerable.Cast<float>(a), System.Linq.Enumerable.Cast<float>(b));
+		return a.Cast<float>().SequenceEqual(b.Cast<float>());
 	}
 }

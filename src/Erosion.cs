@@ -137,6 +137,5 @@ namespace ErosionBrushPlugin
 			int z = i/sizeX+stepZ[k];
 			return x<0 || x>=sizeX || z<0 || z>=sizeZ ? -1 : z*sizeX+x;
 		}
-
 	}
 }

@@ -187,7 +187,7 @@ namespace ErosionBrushPlugin
 			{
 				for(int z=heights.offsetZ; z<heights.offsetZ+heights.sizeZ; z++)
 				{
-					float value = Noise.Fractal(x,z,noise_size,0.5f);					
+					float value = Noise.Fractal(x,z,noise_size,noise_detail);					
 					// The noise is shifted down by 1 - noise_uplift before scaling. With value
 					// 0.5, uplift 0.6, amount 10 and opacity 1, the height gains (0.5 - 0.4) * 10
 					// = 1.

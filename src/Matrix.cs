@@ -446,25 +446,25 @@ namespace ErosionBrushPlugin
             {
                 for (int z = this.minZ + margin; z < this.maxZ - margin; z++)
                 {
-                    if (this[coord, z] < min)
+                    if (Mathf.Abs(this[coord, z] - level) < min)
                     {
-                        min = this[coord, z];
+                        min = Mathf.Abs(this[coord, z] - level);
                         otherCoord = z;
                     }
                 }
-                return new Vector3(coord, min, otherCoord);
+                return new Vector3(coord, min < 200000000f ? this[coord, otherCoord] : min, otherCoord);
             }
             else
             {
                 for (int x = this.minX + margin; x < this.maxX - margin; x++)
                 {
-                    if (this[x, coord] < min)
+                    if (Mathf.Abs(this[x, coord] - level) < min)
                     {
-                        min = this[x, coord];
+                        min = Mathf.Abs(this[x, coord] - level);
                         otherCoord = x;
                     }
                 }
-                return new Vector3(otherCoord, min, coord);
+                return new Vector3(otherCoord, min < 200000000f ? this[otherCoord, coord] : min, coord);
             }
         }
         public Vector3 PointByHeightInOval(float level, Vector3 start, Vector3 end, int radius, int margin = 0)

@@ -56,4 +56,12 @@ public class MatrixTests
 				Assert.True((points[i] - points[j]).magnitude >= 5);
 		}
 	}
+
+	[Fact]
+	public void PointByHeightInLineFindsTheCellClosestToTheLevel ()
+	{
+		Matrix matrix = new Matrix(new CoordRect(0, 0, 5, 1), 1);
+		matrix.array = new[] { 0.1f, 0.5f, 0.9f, 0.3f, 0.7f };
+		Assert.Equal(new Vector3(2, 0.9f, 0), matrix.PointByHeightInLine(0.85f, 0, true));
+	}
 }

@@ -446,9 +446,10 @@ namespace ErosionBrushPlugin
             {
                 for (int z = this.minZ + margin; z < this.maxZ - margin; z++)
                 {
-                    if (Mathf.Abs(this[coord, z] - level) < min)
+                    float dif = Mathf.Abs(this[coord, z] - level);
+                    if (dif < min)
                     {
-                        min = Mathf.Abs(this[coord, z] - level);
+                        min = dif;
                         otherCoord = z;
                     }
                 }
@@ -458,9 +459,10 @@ namespace ErosionBrushPlugin
             {
                 for (int x = this.minX + margin; x < this.maxX - margin; x++)
                 {
-                    if (Mathf.Abs(this[x, coord] - level) < min)
+                    float dif = Mathf.Abs(this[x, coord] - level);
+                    if (dif < min)
                     {
-                        min = Mathf.Abs(this[x, coord] - level);
+                        min = dif;
                         otherCoord = x;
                     }
                 }

@@ -96,12 +96,12 @@ namespace ErosionBrushPlugin {
 			Vector2 center = new Vector2(relativeOffsetX+halfSizeF, relativeOffsetZ+halfSizeF);
 
 			if (relativeOffsetX < 0) {
-				relativeSizeX -= -relativeOffsetX;
+				relativeSizeX += relativeOffsetX;
 				relativeOffsetX = 0;
 			}
 
 			if (relativeOffsetZ < 0) {
-				relativeSizeZ -= -relativeOffsetZ;
+				relativeSizeZ += relativeOffsetZ;
 				relativeOffsetZ = 0;
 			}
 
@@ -156,7 +156,7 @@ namespace ErosionBrushPlugin {
 				undoList[undoList.Count-1].Add(new UndoStep(originalHeightsA, originalSplatsA, heightsRect.minX, heightsRect.minZ, splatsRect.minX, splatsRect.minZ));
 			}
 			if (heightsScaleDown == 1) {
-				downscaledHeights = originalHeights.Downscale(heightsScaleUp, 000f, downscaledHeights);
+				downscaledHeights = originalHeights.Downscale(heightsScaleUp, 0f, downscaledHeights);
 			} else {
 				downscaledHeights = originalHeights.Upscale(heightsScaleDown, downscaledHeights);
 			}

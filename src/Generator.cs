@@ -301,7 +301,7 @@ namespace ErosionBrushPlugin
 						 
 						// The largest absolute height step to the +X, +Z and diagonal neighbours,
 						// so steeper cells receive more bedrock texture.
-						float val = Mathf.Max(new float[]{Mathf.Abs(heights.nextX-alpha),Mathf.Abs(heights.nextZ-alpha),Mathf.Abs(heights.nextXnextZ-alpha)});
+						float val = Mathf.Max(Mathf.Abs(heights.nextX-alpha),Mathf.Abs(heights.nextZ-alpha),Mathf.Abs(heights.nextXnextZ-alpha));
 
 						
 						splats.AddSplatNormalized(x,z,splat_bedrock,  val*splatOpacity_bedrock);

@@ -434,7 +434,7 @@ namespace ErosionBrushPlugin
             }
             if (min < 200000000f)
             {
-                return new Vector3((float)minX, this[minX, minZ], (float)minZ);
+                return new Vector3(minX, this[minX, minZ], minZ);
             }
             return new Vector3(0, min, 0);
         }
@@ -574,8 +574,7 @@ namespace ErosionBrushPlugin
 
         public void Blur()
         {
-            Func<float, float, float, float> fn = (prevVal, curVal, nextVal) => { return (prevVal + curVal + nextVal) / 3f; };
-            Blur(fn);
+            Blur((prevVal, curVal, nextVal) => (prevVal + curVal + nextVal) / 3f);
         }
         public void Blur(float val)
         {
